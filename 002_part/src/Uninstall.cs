@@ -175,22 +175,7 @@ class UninstallForm : Form
             string target = Path.Combine(desktop, "نسخة احتياطية - غلّتي - " + DateTime.Now.ToString("yyyy-MM-dd HHmm", CultureInfo.InvariantCulture));
 
             // نوقف التطبيق إن كان شغّالاً حتى تكون قاعدة البيانات غير مقفلة (AccountingApp + محرك Node الداخلي)
-            foreach (Process p in Process.GetProcessesByName("AccountingApp"))
-            {
-                try { p.Kill(); p.WaitForExit(5000); } catch { }
-            }
-            // The trailing backslash keeps a sibling folder whose name starts the same (for
-            // example "dir2") from matching the install folder.
-            string nodePrefix = dir.TrimEnd('\\').ToLowerInvariant() + "\\";
-            foreach (Process p in Process.GetProcessesByName("node"))
-            {
-                // MainModule can throw for processes of other users or other bitness; those
-                // processes are skipped and left running.
-                try { if (p.MainModule.FileName.ToLowerInvariant().StartsWith(nodePrefix)) { p.Kill(); p.WaitForExit(5000); } } catch { }
-            }
-            // Gives the killed processes a short time to release their file handles before the
-            // copy starts.
-            Thread.Sleep(500);
+            Remover.StopApp(dir);
 
             CopyDir(src, target);
             // ملف الإكمال (-wal) قد يحتوي عمليات غير مدموجة: ندمجه داخل النسخة عبر محرك Node، ثم نحذف ملفات الإكمال إن فرغت

@@ -24,8 +24,10 @@ static class AdminCheck
 
     static string Query(string db, string user, string pass)
     {
+        // Not opened read-only: such a connection can't open a WAL database that has no -shm file.
+        // Only SELECTs run, so the database stays unchanged.
         SqliteConnectionStringBuilder cs = new SqliteConnectionStringBuilder();
-        cs.DataSource = db; cs.ReadOnly = true;
+        cs.DataSource = db;
         using (SqliteConnection c = new SqliteConnection(cs.ConnectionString))
         {
             c.Open();

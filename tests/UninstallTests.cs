@@ -86,11 +86,16 @@ public class UninstallTests : IDisposable
         string stubs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs");
         File.Copy(Path.Combine(stubs, "node.exe"), Path.Combine(dir, "runtime", "node.exe"));
 
-        string name;
+        // A second backup within the same minute, as removal's automatic backup after a manual one.
+        string name, again;
         using (UninstallForm form = new UninstallForm(dir))
-            name = (string)typeof(UninstallForm).GetMethod("SaveBackup", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { true });
+        {
+            MethodInfo save = typeof(UninstallForm).GetMethod("SaveBackup", BindingFlags.Instance | BindingFlags.NonPublic);
+            name = (string)save.Invoke(form, new object[] { true });
+            again = (string)save.Invoke(form, new object[] { true });
+        }
 
-        string target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), name);
+        string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), target = Path.Combine(desktop, name);
         try
         {
             string copy = Path.Combine(target, "بيانات المحل.db");
@@ -100,8 +105,15 @@ public class UninstallTests : IDisposable
                 c.Open();
                 using (SqliteCommand cmd = new SqliteCommand("SELECT name FROM items", c)) Assert.Equal("tea", cmd.ExecuteScalar());
             }
+            Assert.NotNull(again);
+            Assert.NotEqual(name, again);
+            Assert.True(File.Exists(Path.Combine(desktop, again, "بيانات المحل.db")));
         }
-        finally { Directory.Delete(target, true); }
+        finally
+        {
+            Directory.Delete(target, true);
+            if (again != null) Directory.Delete(Path.Combine(desktop, again), true);
+        }
     }
 
     [Fact]

@@ -149,7 +149,7 @@ class UninstallForm : Form
                 g.DrawIcon(big, new Rectangle(pnl.Width - 24 - 56, 17, 56, 56));
         }
         // العنوان والوصف بالعربية (محاذاة يمين، والشعار على اليمين)
-        StringFormat sfr = new StringFormat(StringFormatFlags.DirectionRightToLeft);
+        using (StringFormat sfr = new StringFormat(StringFormatFlags.DirectionRightToLeft))
         using (Font title = new Font("Segoe UI", 17.0f, FontStyle.Bold))
         using (Font sub = new Font("Segoe UI", 10.0f))
         using (SolidBrush dim = new SolidBrush(Color.FromArgb(220, 225, 255)))
@@ -171,8 +171,11 @@ class UninstallForm : Form
             string src = external ?? Remover.DataDir(dir);
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             // The invariant culture keeps Latin digits and the Gregorian calendar in the folder
-            // name. The stamp goes down to the minute.
+            // name. The stamp goes down to the minute; a later backup in the same minute gets
+            // " (2)", " (3)" and so on.
             string target = Path.Combine(desktop, "نسخة احتياطية - غلّتي - " + DateTime.Now.ToString("yyyy-MM-dd HHmm", CultureInfo.InvariantCulture));
+            string first = target;
+            for (int n = 2; Directory.Exists(target); n++) target = first + " (" + n + ")";
 
             // نوقف التطبيق إن كان شغّالاً حتى تكون قاعدة البيانات غير مقفلة (AccountingApp + محرك Node الداخلي)
             Remover.StopApp(dir);

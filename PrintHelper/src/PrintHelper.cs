@@ -138,8 +138,7 @@ static class PrintHelper {
             doc.PrinterSettings.PrintFileName = Path.GetFullPath(toFile);
         }
         doc.OriginAtMargins = false;
-        var initial = new PaperSize("Brataren", (int)Math.Round(sizes[0].Width), (int)Math.Round(sizes[0].Height));
-        doc.DefaultPageSettings.PaperSize = initial;
+        doc.DefaultPageSettings.PaperSize = new PaperSize("Brataren", (int)Math.Round(sizes[0].Width), (int)Math.Round(sizes[0].Height));
         doc.DefaultPageSettings.Landscape = false;
         doc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
         int total = pages.Count * copies, index = 0;
